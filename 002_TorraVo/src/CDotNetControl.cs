@@ -1,0 +1,49 @@
+using System.Windows.Forms;
+using static TorraVo.Global;
+
+namespace TorraVo
+{
+	public class CDotNetControl : CDotNetObject
+	{
+		private Control m_hostedWinFormsCtrl;
+
+
+		public CDotNetControl(int id) : base(id)
+		{
+			SetDotNetId(id);
+	  }
+
+    public override void AddToIdMap() {
+      GetGlobals().g_ControlId2Proxy.Add(GetId(), this);
+    }
+
+    unsafe public override int CallBack(int command,DskParam* pParam,DskParam* pRetn,string name,ShortDskObjectId* pOid)
+    {
+      int ret = CallBackGui(GetId(), command, pParam, pRetn, name, pOid);
+	  return ret;
+    }
+
+		public override int GetId() 
+		{
+			int id = GetDotNetId();
+			return id;
+		}
+
+    public override int DotNetType() 
+		{
+			int type = 0;
+			return type;
+		}
+
+
+    public override void RemoveFromIdMap() {
+      GetGlobals().g_ControlId2Proxy.Remove(GetId());
+    }
+
+    public Control GetHostedControl()
+    {
+      Control ctrl = m_hostedWinFormsCtrl;
+      return ctrl;
+    }
+	}
+}
