@@ -137,8 +137,79 @@ public partial class CWPFControl : System.Windows.Controls.DockPanel
         return null;
     }
 
+    /// <summary>
+    /// Hooks GeneralEventHandler to the event eventName of the element called name, so that the
+    /// event calls the host method methodName. An unknown element or event sets the last error.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public bool AddEventHandler(string name, string eventName, string methodName)
+    {
+        FrameworkElement control = JadeWpfModule.FindLogicalName(name, this);
+        System.Reflection.EventInfo eventInfo = control?.GetType().GetEvent(eventName);
+        Delegate handler = null;
+        if (eventInfo != null)
+        {
+            handler = Delegate.CreateDelegate(eventInfo.EventHandlerType, this,
+                typeof(CWPFControl).GetMethod(nameof(GeneralEventHandler)), false);
+        }
+        if (handler == null)
+        {
+            m_lastError = "No event " + eventName + " on an element named " + name;
+            GC.KeepAlive(this);
+            return false;
+        }
+
+        eventInfo.AddEventHandler(control, handler);
+        if (m_eventSourceList == null)
+        {
+            m_eventSourceList = new List<FrameworkElement>();
+            m_eventNameList = new List<string>();
+            m_methodList = new List<string>();
+            m_delegateList = new List<Delegate>();
+        }
+        m_eventSourceList.Add(control);
+        m_eventNameList.Add(eventName);
+        m_methodList.Add(methodName);
+        m_delegateList.Add(handler);
+        GC.KeepAlive(this);
+        return true;
+    }
+
     public void ListHeirarchy()
     {
+        JadeWpfModule.ListLogicalTree(this, 0);
+        JadeWpfModule.ListVisualTree(this, 0);
+        GC.KeepAlive(this);
+    }
+
+    /// <summary>
+    /// Calls the host method of each hookup whose source is sender; a routed event must also match
+    /// the hookup's event name.
+    /// </summary>
+    public unsafe void ProcessEvent(object sender, EventArgs e)
+    {
+        // DestroyWindow reset the id: no more messages
+        if (m_jadeId == 0 || m_eventSourceList == null) {
+            return;
+        }
+
+        string routedName = (e as RoutedEventArgs)?.RoutedEvent?.Name;
+        for (int index = 0; index < m_eventSourceList.Count; index++) {
+            if (!ReferenceEquals(m_eventSourceList[index], sender) ||
+                (routedName != null && m_eventNameList[index] != routedName)) {
+                continue;
+            }
+            try {
+                int result = TorraVo.Global.CallBackGui(m_jadeId, (int)TorraVo.CALLBACK.HM_CALL_METHOD, null, null, m_methodList[index], null);
+                if (result != 0) {
+                    m_lastError = "Host method " + m_methodList[index] + " failed with error " + result;
+                }
+            }
+            catch (Exception ex) {
+                m_lastError = ex.Message;
+            }
+        }
+        GC.KeepAlive(this);
     }
 
     public void RemoveEventHandlers()
@@ -301,6 +372,19 @@ public partial class CWPFControl : System.Windows.Controls.DockPanel
         SendLogicalWithName(e.OriginalSource);
         GC.KeepAlive(this);
     }
+
+    /// <summary>
+    /// Hands a wheel movement over any element to the nearest named control's MouseWheel hookup,
+    /// which an inner scroller may otherwise keep from it.
+    /// </summary>
+    protected void SendLogicalWithName(object source)
+    {
+        FrameworkElement named = JadeWpfModule.FindLogicalWithName(source);
+        if (named != null) {
+            ProcessEvent(named, new RoutedEventArgs(UIElement.MouseWheelEvent, source));
+        }
+        GC.KeepAlive(this);
+    }
     #endregion
 
     #region Winforms Support Methods
@@ -334,6 +418,18 @@ public partial class CWPFControl : System.Windows.Controls.DockPanel
         }
     }
 
+    protected void WFGotFocus(Object sender, EventArgs e)
+    {
+        m_lastFocus = sender;
+    }
+
+    protected void WFLostFocus(Object sender, EventArgs e)
+    {
+        if (ReferenceEquals(m_lastFocus, sender)) {
+            m_lastFocus = null;
+        }
+    }
+
     protected void WFControlAdded(Object sender, ControlEventArgs e)
     {
         if ((e != null) && e.Control != null) { 
@@ -363,9 +459,9 @@ public partial class CWPFControl : System.Windows.Controls.DockPanel
         var winForms = GetWindowFormsControl();
         if (winForms != null)
         {
-            // This local Focus hides the panel's Focus method and holds whatever Module1.FindFocus
+            // This local Focus hides the panel's Focus method and holds whatever JadeWpfModule.FindFocus
             // returns for the hosted control.
-            var Focus = Module1.FindFocus(winForms);
+            var Focus = JadeWpfModule.FindFocus(winForms);
             if ((Focus == null)) { 
                 GC.KeepAlive(this);
                 return;

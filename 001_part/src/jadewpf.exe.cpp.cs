@@ -9,26 +9,69 @@ using System.Windows.Forms.Integration;
 using System.Windows.Media;
 using WpfControl = System.Windows.Controls.Control;
 
+/// <summary>The host runtime's heap, opaque here.</summary>
+internal struct XHeap
+{
+}
+
+internal struct ClassID
+{
+	internal uint bits;
+}
+
+internal struct DllHeap_Initialiser
+{
+}
+
 internal unsafe partial class JadeWpfModule {
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void XHeapFree(XHeap* p0, void* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern uint intlStrlen(sbyte* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("kernel32", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern sbyte* lstrcpyA(sbyte* p0, sbyte* p1);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void* XHeapAllocate(XHeap* p0, ulong p1, [MarshalAs(UnmanagedType.U1)] bool p2);
+
+	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern XHeap* XHeapCreate(uint memorySpaceId);
+
+	[DllImport("kernel32", CharSet = CharSet.Ansi, SetLastError = true)]
+	internal static extern IntPtr LoadLibraryA(string fileName);
+
+	[DllImport("kernel32", CharSet = CharSet.Ansi, SetLastError = true)]
+	internal static extern IntPtr GetProcAddress(IntPtr module, string procName);
+
+	/// <summary>
+	/// The address of jomutil's memory-space id, as the import table entry of that data export.
+	/// </summary>
+	internal unsafe static readonly void* __imp_jomutilMemorySpaceId = (void*)GetProcAddress(LoadLibraryA("jomutil"), "jomutilMemorySpaceId");
+
+	private unsafe static XHeap* m_xheap;
+
+	/// <summary>
+	/// The module heap, made by jomutil in this module's memory space on first use.
+	/// </summary>
+	internal unsafe static XHeap* xheap_WPF()
+	{
+		if (m_xheap == null)
+		{
+			m_xheap = XHeapCreate(jomGetMemorySpaceId());
+		}
+		return m_xheap;
+	}
 
 	internal unsafe static ClassID* InitClassId(ClassID* e, uint bits)
 	{
@@ -475,6 +518,11 @@ internal unsafe partial class JadeWpfModule {
 			Type type2 = obj.GetType();
 			ListEntry("Logical Type: " + type2, indent);
 		}
+	}
+
+	internal static void ListEntry(string text, int indent)
+	{
+		TorraVo.Global.Log(new string(' ', indent * 2) + text);
 	}
 
 	internal static void ListVisualTree(Visual v, int indent)

@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using static TorraVo.Global;
+using ShortDskObjectId = System.UInt64;
 
 namespace TorraVo
 {
@@ -42,6 +43,7 @@ namespace TorraVo
 
     public Control GetHostedControl()
     {
+      m_hostedWinFormsCtrl = GetTarget() as Control;
       Control ctrl = m_hostedWinFormsCtrl;
       return ctrl;
     }

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using static TorraVo.Global;
 using static TorraVo.JomUtils;
 using JadeDotNetUtils;
+using ShortDskObjectId = System.UInt64;
 
 namespace TorraVo
 {
@@ -119,6 +120,43 @@ namespace TorraVo
 			evt.AddEventHandler (m_eventSource.GetTarget(), m_delegate);
 		}
 
+		/// <summary>
+		/// Called from the emitted handler. An event raised on another thread than the one that
+		/// created this handler reaches the host on the host's thread through ThreadJump.
+		/// </summary>
+		public void CommonEventHandler(string eventName, int id, bool isControl, object[] args)
+		{
+			if (!enabled) {
+				return;
+			}
+
+			EventData eData = new EventData ();
+			eData.obj = m_eventSource;
+			eData.eventHandler = this;
+			eData.eventName = eventName;
+			eData.id = id;
+			eData.guiEvent = isControl;
+			eData.args = args;
+
+			if (GetCreatingThread () == GetCurrentThreadId ()) {
+				CommonEventHandlerPart2 (eData);
+				return;
+			}
+
+			eData.autoResetEvent = new System.Threading.AutoResetEvent (false);
+			GCHandle gch = GCHandle.Alloc (eData);
+			try {
+				unsafe {
+					if (RunOnJadeThread (ThreadJump, (void*)GCHandle.ToIntPtr (gch)) == 0) {
+						eData.autoResetEvent.WaitOne ();
+					}
+				}
+			}
+			finally {
+				gch.Free ();
+			}
+		}
+
 		unsafe public void CommonEventHandlerPart2(EventData eData)
 		{
 			int jadeRet;
@@ -157,7 +195,7 @@ namespace TorraVo
 
 					for (int i=0; i<numOfParams; ++i) {
 						paramCreateJadeAny ((DskParam*)&jNewParam [i], 2);
-						jParam->val.list.pElement [i] = (int)&jNewParam [i];
+						jParam->val.list.pElement [i] = (long)&jNewParam [i];
 						con.ToDskParam (args [i], (DskParam*)&jNewParam [i]);
 					}
 				}

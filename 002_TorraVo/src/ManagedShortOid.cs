@@ -193,11 +193,12 @@ namespace TorraVo
         IntPtr iptr = Marshal.GetIUnknownForObject(obj);
         ManagedShortOid oid = new ManagedShortOid();
         ObjColl.TryGetValue(iptr, out oid);
-        ObjColl.Remove(iptr);
+        bool mapped = ObjColl.Remove(iptr);
         // The first release balances GetIUnknownForObject above; the second drops the reference
-        // held since Add.
+        // held since Add, which only a mapped object has.
         Marshal.Release(iptr);
-        Marshal.Release(iptr);
+        if (mapped)
+          Marshal.Release(iptr);
         OidColl.Remove(oid);
       }
       finally

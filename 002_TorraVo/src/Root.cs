@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using ShortDskObjectId = System.UInt64;
 
 namespace TorraVo
 {
@@ -130,6 +131,174 @@ namespace TorraVo
             Object ret = Enum.ToObject(enumType, val);
 
             return ret;
+        }
+
+        /// <summary>
+        /// Writes obj into *dp with its format. An object that is no value goes as an Object oid: the
+        /// one that the mapping holds for it, else the one that the create delegate makes.
+        /// </summary>
+        public unsafe void ToDskParam(Object obj, DskParam* dp)
+        {
+            dp->val[0] = 0;
+            dp->val[1] = 0;
+            if (obj is Enum)
+            {
+                obj = System.Convert.ChangeType(obj, Enum.GetUnderlyingType(obj.GetType()));
+            }
+            switch (Type.GetTypeCode(obj == null ? null : obj.GetType()))
+            {
+                case TypeCode.Boolean:
+                    dp->formatIndicator = VariantFormat.DSK_BOOLEAN;
+                    dp->val[0] = (Boolean)obj ? 1 : 0;
+                    break;
+                case TypeCode.Byte:
+                    dp->formatIndicator = VariantFormat.DSK_BYTE;
+                    dp->val[0] = (Byte)obj;
+                    break;
+                case TypeCode.SByte:
+                case TypeCode.Int16:
+                case TypeCode.UInt16:
+                case TypeCode.Int32:
+                    dp->formatIndicator = VariantFormat.DSK_INTEGER;
+                    dp->val[0] = System.Convert.ToInt32(obj);
+                    break;
+                case TypeCode.UInt32:
+                case TypeCode.Int64:
+                case TypeCode.UInt64:
+                    dp->formatIndicator = VariantFormat.DSK_INTEGER64;
+                    dp->val[0] = System.Convert.ToInt64(obj);
+                    break;
+                case TypeCode.Single:
+                case TypeCode.Double:
+                    dp->formatIndicator = VariantFormat.DSK_REAL;
+                    dp->val[0] = BitConverter.DoubleToInt64Bits(System.Convert.ToDouble(obj));
+                    break;
+                case TypeCode.Decimal:
+                    dp->formatIndicator = VariantFormat.DSK_DECIMAL;
+                    *(Decimal*)&dp->val = (Decimal)obj;
+                    break;
+                case TypeCode.Char:
+                    dp->formatIndicator = VariantFormat.DSK_CHARACTER;
+                    dp->val[0] = (Char)obj;
+                    break;
+                case TypeCode.String:
+                    // The characters are the host's from here on; it frees them as JomMemory.
+                    StringConverter str = new StringConverter((String)obj);
+                    dp->formatIndicator = VariantFormat.DSK_STRING;
+                    dp->val[0] = (Int64)str.AsCharacter();
+                    dp->val[1] = ((String)obj).Length;
+                    break;
+                case TypeCode.DateTime:
+                    dp->formatIndicator = VariantFormat.DSK_TIMESTAMP;
+                    dp->val[0] = ((DateTime)obj).Ticks;
+                    break;
+                default:
+                    if (obj is Byte[])
+                    {
+                        ArrayToDskParam(obj, dp);
+                        break;
+                    }
+                    ManagedShortOid oid = m_JomObjMappings.Get(obj);
+                    if (oid.IsNullOid() && obj != null && m_JomCreateDelegate != null)
+                    {
+                        oid = m_JomCreateDelegate(obj);
+                    }
+                    dp->formatIndicator = VariantFormat.DSK_OBJECT;
+                    oid.GetShortDskOid((ShortDskObjectId*)&dp->val);
+                    break;
+            }
+        }
+
+        public unsafe void ArrayToDskParam(Object obj, DskParam* dp)
+        {
+            Byte[] bytes = (Byte[])obj;
+            void* pBytes = JomUtils.GetJomMemory(bytes.Length);
+            Marshal.Copy(bytes, 0, (IntPtr)pBytes, bytes.Length);
+            dp->formatIndicator = VariantFormat.DSK_BINARY;
+            dp->val[0] = (Int64)pBytes;
+            dp->val[1] = bytes.Length;
+        }
+
+        /// <summary>
+        /// Reads the param at address pParam into obj as a value of type, or of the param's own type
+        /// when type is null.
+        /// </summary>
+        public unsafe void FromDskParam(ref Object obj, Type type, Int64 pParam)
+        {
+            DskParam* dp = (DskParam*)pParam;
+            Object val;
+
+            if (type != null && type.IsByRef)
+            {
+                type = type.GetElementType();
+            }
+            if (type != null && type.IsEnum)
+            {
+                obj = EnumFromDskParam(type, dp);
+                return;
+            }
+            switch (dp->formatIndicator)
+            {
+                case VariantFormat.DSK_ANY:
+                    val = null;
+                    break;
+                case VariantFormat.DSK_OBJECT:
+                    val = m_JomObjMappings.Get(new ManagedShortOid((ShortDskObjectId*)&dp->val));
+                    break;
+                case VariantFormat.DSK_BOOLEAN:
+                    val = dp->val[0] != 0;
+                    break;
+                case VariantFormat.DSK_BYTE:
+                    val = (Byte)dp->val[0];
+                    break;
+                case VariantFormat.DSK_INTEGER:
+                    val = (Int32)dp->val[0];
+                    break;
+                case VariantFormat.DSK_INTEGER64:
+                    val = dp->val[0];
+                    break;
+                case VariantFormat.DSK_REAL:
+                    val = BitConverter.Int64BitsToDouble(dp->val[0]);
+                    break;
+                case VariantFormat.DSK_DECIMAL:
+                    val = *(Decimal*)&dp->val;
+                    break;
+                case VariantFormat.DSK_CHARACTER:
+                    val = (Char)dp->val[0];
+                    break;
+                case VariantFormat.DSK_STRING:
+                    val = StringConverter.CharacterToString((char*)dp->val[0]);
+                    break;
+                case VariantFormat.DSK_TIMESTAMP:
+                    val = new DateTime(dp->val[0]);
+                    break;
+                case VariantFormat.DSK_BINARY:
+                    Byte[] bytes = new Byte[dp->val[1]];
+                    Marshal.Copy((IntPtr)dp->val[0], bytes, 0, bytes.Length);
+                    val = bytes;
+                    break;
+                default:
+                    throw new DataConversionException(String.Format("Cannot convert a {0} value", JadeTypeString((Int16)dp->formatIndicator)));
+            }
+
+            if (type != null && val != null && !type.IsInstanceOfType(val))
+            {
+                Exception inner = null;
+                if ((type.IsPrimitive || type == typeof(Decimal)) && (val.GetType().IsPrimitive || val is Decimal))
+                {
+                    try
+                    {
+                        obj = System.Convert.ChangeType(val, type);
+                        return;
+                    }
+                    catch (Exception ex) when (ex is InvalidCastException || ex is OverflowException)
+                    {
+                        inner = ex;
+                    }
+                }
+                throw new DataConversionException(String.Format("Cannot convert a {0} value to {1}", JadeTypeString((Int16)dp->formatIndicator), type), inner);
+            }
+            obj = val;
         }
 
 
@@ -536,7 +705,7 @@ namespace TorraVo
 
                     for (i = 0; i < nTypes; i++)
                     {
-                        converter.FromDskParam(ref arguments[i], argTypes[i], (Int32)(*(pParams->pval + i + 3)));
+                        converter.FromDskParam(ref arguments[i], argTypes[i], (Int64)(*(pParams->pval + i + 3)));
                         if (arguments[i] != null)
                         {
                             argTypes[i] = arguments[i].GetType();
@@ -577,7 +746,7 @@ namespace TorraVo
                     for (i = 0; i < nTypes; i++)
                     {
 
-                        converter.FromDskParam(ref arguments[i], theParams[i].ParameterType, (Int32)(*(pParams->pval + i + 3)));
+                        converter.FromDskParam(ref arguments[i], theParams[i].ParameterType, (Int64)(*(pParams->pval + i + 3)));
                     }
                 }
             }
