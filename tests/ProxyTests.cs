@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using Stubs;
 using TorraVo;
 using Xunit;
@@ -139,7 +138,9 @@ public unsafe class ProxyTests
         Assert.Equal(new object[] { "here", 1 }, received);
         Assert.Same(Thread.CurrentThread, calledOn);
 
-        Task.Run(() => source.Fire("there", 2)).Wait();
+        Thread other = new Thread(() => source.Fire("there", 2));
+        other.Start();
+        other.Join();
         Assert.Equal(new object[] { "there", 2 }, received);
         Assert.Same(Host.hostThread, calledOn);
 
