@@ -24,11 +24,11 @@ public class Adder
 
 public class Source
 {
-    public event Action<string, int> Fired;
+    public event Action<Source, string> Fired;
 
-    public void Fire(string text, int count)
+    public void Fire(string text)
     {
-        Fired?.Invoke(text, count);
+        Fired?.Invoke(this, text);
     }
 }
 
@@ -134,25 +134,26 @@ public unsafe class ProxyTests
 
         Assert.Equal(0, proxy.ImplementedEvents(Host.List("Fired"), null));
         Assert.NotNull(proxy.FindEvent("Fired"));
-        source.Fire("here", 1);
-        Assert.Equal(new object[] { "here", 1 }, received);
+        source.Fire("here");
+        HostOid sourceOid = (HostOid)received[0];
+        Assert.Equal(new object[] { sourceOid, "here" }, received);
         Assert.Same(Thread.CurrentThread, calledOn);
 
-        Thread other = new Thread(() => source.Fire("there", 2));
+        Thread other = new Thread(() => source.Fire("there"));
         other.Start();
         other.Join();
-        Assert.Equal(new object[] { "there", 2 }, received);
+        Assert.Equal(new object[] { sourceOid, "there" }, received);
         Assert.Same(Host.hostThread, calledOn);
 
         received = null;
         proxy.FindEvent("Fired").enabled = false;
-        source.Fire("disabled", 3);
+        source.Fire("disabled");
         Assert.Null(received);
 
         proxy.UnRegisterForEvent("Fired");
         proxy.RegisterForEvent("Fired", "Fired", true);
         proxy.EndAllEvents();
-        source.Fire("gone", 4);
+        source.Fire("gone");
         Assert.Null(received);
         Assert.Null(proxy.FindEvent("Fired"));
         proxy.DestroyObject();

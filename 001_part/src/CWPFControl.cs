@@ -343,6 +343,7 @@ public partial class CWPFControl : System.Windows.Controls.DockPanel
         set
         {
             m_hostedCtrl = value;
+            SetupWFEvents(GetWindowFormsControl());
         }
     }
     public int GetId() => m_jadeId;
