@@ -135,12 +135,7 @@ namespace Stubs
         /// <summary>A zeroed block that holds one DskParam.</summary>
         public DskParam* NewParam()
         {
-            byte* p = (byte*)Marshal.AllocHGlobal(sizeof(DskParam));
-            for (int i = 0; i < sizeof(DskParam); i++)
-            {
-                p[i] = 0;
-            }
-            return (DskParam*)p;
+            return (DskParam*)JomUtils.GetJomMemory(sizeof(DskParam));
         }
 
         /// <summary>The list that Invoke takes: the member's name, two host entries, the arguments.</summary>
