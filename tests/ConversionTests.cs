@@ -80,6 +80,11 @@ public unsafe class ConversionTests
         object value = null;
         converter.FromDskParam(ref value, typeof(Version), Host.List(oid)->pval[0]);
         Assert.Same(unmapped, value);
+        object fromAnotherThread = null;
+        System.Threading.Thread lookup = new System.Threading.Thread(() => converter.FromDskParam(ref fromAnotherThread, typeof(Version), Host.List(oid)->pval[0]));
+        lookup.Start();
+        lookup.Join();
+        Assert.Same(unmapped, fromAnotherThread);
         converter.FromDskParam(ref value, typeof(Version), Host.List(new HostOid())->pval[0]);
         Assert.Null(value);
 
@@ -110,6 +115,7 @@ public unsafe class ConversionTests
         {
             Assert.Equal("héllo", StringConverter.CharacterToString(managed.AsCharacter()));
             Assert.Equal("héllo", new StringConverter(managed.AsCharacter()).AsString());
+            managed.Dispose();
         }
     }
 }

@@ -306,7 +306,7 @@ public partial class CWPFControl : System.Windows.Controls.DockPanel
                 }
 
                 // Send it as is...
-                wb.Document.ActiveElement.Focus();
+                wb.Document.ActiveElement?.Focus();
                 GC.KeepAlive(this);
                 return true;
             }

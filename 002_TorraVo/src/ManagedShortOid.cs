@@ -19,8 +19,8 @@ namespace TorraVo
   public struct ManagedShortOid
   {
     /// <summary>
-    /// Default struct equality compares all three fields, so m_thread is part of a dictionary key:
-    /// equal class and instance numbers made on different threads are different keys.
+    /// Equality compares the class and instance numbers alone, so an oid made on any thread finds
+    /// the same dictionary entry.
     /// </summary>
     private UInt16 m_class;
     private UInt64 m_inst;
@@ -33,6 +33,16 @@ namespace TorraVo
     {
       // The thread id is ignored, so any oid with zero class and instance counts as null.
       return  (m_class == 0) && (m_inst == 0 );
+    }
+
+    public override bool Equals(Object other)
+    {
+      return (other is ManagedShortOid) && (((ManagedShortOid)other).m_class == m_class) && (((ManagedShortOid)other).m_inst == m_inst);
+    }
+
+    public override int GetHashCode()
+    {
+      return m_class.GetHashCode() ^ m_inst.GetHashCode();
     }
 
     /// <summary>
@@ -87,7 +97,16 @@ namespace TorraVo
 
         IntPtr iptr = Marshal.GetIUnknownForObject(obj);
 
-        ObjColl.Add(iptr, oid);
+        try
+        {
+          ObjColl.Add(iptr, oid);
+        }
+        catch (ArgumentException)
+        {
+          // The object is mapped already: drop the reference just taken.
+          Marshal.Release(iptr);
+          throw;
+        }
         try
         {
           OidColl.Add(oid, iptr);
@@ -145,15 +164,15 @@ namespace TorraVo
         System.Threading.Monitor.Enter(Obj2Jom.syncObject);
 
         OidColl.TryGetValue(oid, out iptr);
+        if (iptr != IntPtr.Zero)
+        {
+          // Wraps under the lock, while the registry still holds the pointer.
+          retObj = Marshal.GetObjectForIUnknown(iptr);        
+        }
       }
       finally
       {
         System.Threading.Monitor.Exit(Obj2Jom.syncObject);
-      }
-      if (iptr != IntPtr.Zero)
-      {
-        // Runs outside the lock and wraps the pointer the registry still holds.
-        retObj = Marshal.GetObjectForIUnknown(iptr);        
       }
       return retObj;
     }

@@ -743,6 +743,11 @@ namespace TorraVo
                 {
                     ParameterInfo[] theParams = null;
                     theParams = theMethod.GetParameters();
+                    if (theParams.Length != nTypes)
+                    {
+                        iretn = ReportError((System.Exception)null, 14576, (string)null, "Parameter type and number mismatch");
+                        return iretn;
+                    }
                     for (i = 0; i < nTypes; i++)
                     {
 

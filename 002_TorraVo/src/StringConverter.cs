@@ -54,7 +54,10 @@ namespace TorraVo
         protected virtual void Dispose(bool managed)
         {
             if (managed)
+            {
                 Marshal.FreeCoTaskMem(globalHeap);
+                globalHeap = IntPtr.Zero;
+            }
         }
     }
 }
