@@ -281,7 +281,7 @@ namespace TorraVo
 			evt.RemoveEventHandler (m_eventSource.GetTarget (), m_delegate);
 		}
 
-    unsafe public int ThreadJump(DskHandle* __unnamed000, void* pParam)
+    unsafe public int ThreadJump(DskHandle* pHandle, void* pParam)
     {
       EventData eData = null;
       int retn = 0;

@@ -1,4 +1,4 @@
 namespace TorraVo
 {
-	unsafe public delegate int JadeGenericCallback(DskHandle* __unnamed000, void* pParam);
+	unsafe public delegate int JadeGenericCallback(DskHandle* pHandle, void* pParam);
 }

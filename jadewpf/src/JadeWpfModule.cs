@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -27,22 +26,22 @@ internal unsafe partial class JadeWpfModule {
 	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void XHeapFree(XHeap* p0, void* p1);
+	internal unsafe static extern void XHeapFree(XHeap* heap, void* ptr);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	internal unsafe static extern uint intlStrlen(sbyte* p0);
+	internal unsafe static extern uint intlStrlen(sbyte* str);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("kernel32", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern sbyte* lstrcpyA(sbyte* p0, sbyte* p1);
+	internal unsafe static extern sbyte* lstrcpyA(sbyte* dest, sbyte* src);
 
 	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void* XHeapAllocate(XHeap* p0, ulong p1, [MarshalAs(UnmanagedType.U1)] bool p2);
+	internal unsafe static extern void* XHeapAllocate(XHeap* heap, ulong nBytes, [MarshalAs(UnmanagedType.U1)] bool p2);
 
 	[DllImport("jomutil", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -75,7 +74,7 @@ internal unsafe partial class JadeWpfModule {
 
 	internal unsafe static ClassID* InitClassId(ClassID* e, uint bits)
 	{
-		*(int*)e = (int)bits & 16777215;
+		e->bits = bits & 16777215;
 		return e;
 	}
 
@@ -108,17 +107,17 @@ internal unsafe partial class JadeWpfModule {
 		}
 		else if (type1.IsPrimitive && type2.IsPrimitive)
 		{
-			TypeCode typeCode = Type.GetTypeCode(type1);
+			TypeCode typeCode1 = Type.GetTypeCode(type1);
 			TypeCode typeCode2 = Type.GetTypeCode(type2);
-			if (typeCode == typeCode2)
+			if (typeCode1 == typeCode2)
 			{
 				result = true;
 			}
-			else if (typeCode == TypeCode.Byte)
+			else if (typeCode1 == TypeCode.Byte)
 			{
 				result = typeCode2 == TypeCode.SByte;
 			}
-			else if (typeCode == TypeCode.Int32)
+			else if (typeCode1 == TypeCode.Int32)
 			{
 				switch (typeCode2)
 				{
@@ -132,13 +131,13 @@ internal unsafe partial class JadeWpfModule {
 					break;
 				}
 			}
-			else if (typeCode == TypeCode.Int64)
+			else if (typeCode1 == TypeCode.Int64)
 			{
 				result = typeCode2 == TypeCode.UInt64;
 			}
 			else
 			{
-				result = typeCode == TypeCode.Double && typeCode2 == TypeCode.Single;
+				result = typeCode1 == TypeCode.Double && typeCode2 == TypeCode.Single;
 			}
 		}
 		else
@@ -150,8 +149,7 @@ internal unsafe partial class JadeWpfModule {
 
 	internal unsafe static sbyte* ConvertFromString(string str)
 	{
-		IntPtr intPtr = default(IntPtr);
-		intPtr = Marshal.StringToCoTaskMemAnsi(str);
+		IntPtr intPtr = Marshal.StringToCoTaskMemAnsi(str);
 		sbyte* ptr = (sbyte*)intPtr.ToPointer();
 		// The copy lives on the module heap, so callers release it with FreeBytes, not with
 		// Marshal; the CoTaskMem buffer is only a staging copy and is freed here. The +1 reserves
@@ -164,7 +162,7 @@ internal unsafe partial class JadeWpfModule {
 
 	internal unsafe static string ConvertToString(sbyte* pStr)
 	{
-		return Marshal.PtrToStringAnsi((IntPtr)(void*)pStr);
+		return Marshal.PtrToStringAnsi((IntPtr)pStr);
 	}
 
 	internal static FrameworkElement FindControlByType(Type typ, object start)
@@ -173,8 +171,7 @@ internal unsafe partial class JadeWpfModule {
 		{
 			return null;
 		}
-		Type type = start.GetType();
-		if (type.IsSubclassOf(typeof(FrameworkElement)))
+		if (start.GetType().IsSubclassOf(typeof(FrameworkElement)))
 		{
 			FrameworkElement frameworkElement = (FrameworkElement)start;
 			// Matches the exact type only, so subclasses of typ are not returned. Because
@@ -186,28 +183,16 @@ internal unsafe partial class JadeWpfModule {
 		}
 		if (start is FrameworkElement)
 		{
-			IEnumerator enumerator = LogicalTreeHelper.GetChildren(start as FrameworkElement).GetEnumerator();
-			try
+			foreach (object child in LogicalTreeHelper.GetChildren(start as FrameworkElement))
 			{
-				while (enumerator.MoveNext())
+				// Non-UIElement logical children, such as strings, are not searched.
+				if (child is UIElement)
 				{
-					object current = enumerator.Current;
-					// Non-UIElement logical children, such as strings, are not searched.
-					if (current is UIElement)
+					FrameworkElement found = FindControlByType(typ, child);
+					if (found != null)
 					{
-						FrameworkElement frameworkElement2 = FindControlByType(typ, current);
-						if (frameworkElement2 != null)
-						{
-							return frameworkElement2;
-						}
+						return found;
 					}
-				}
-			}
-			finally
-			{
-				if (enumerator is IDisposable disposable)
-				{
-					disposable.Dispose();
 				}
 			}
 		}
@@ -220,8 +205,7 @@ internal unsafe partial class JadeWpfModule {
 		{
 			return null;
 		}
-		Type type = obj.GetType();
-		if (type.IsSubclassOf(typeof(System.Windows.Forms.Control)))
+		if (obj.GetType().IsSubclassOf(typeof(System.Windows.Forms.Control)))
 		{
 			System.Windows.Forms.Control control = (System.Windows.Forms.Control)obj;
 			// The ElementHost reports Focused when its WPF content has focus, so it is skipped and
@@ -232,42 +216,29 @@ internal unsafe partial class JadeWpfModule {
 			}
 			if (control.HasChildren)
 			{
-				IEnumerator enumerator = control.Controls.GetEnumerator();
-				try
+				// Children of a Forms control are always Forms controls, so the cast
+				// holds.
+				foreach (System.Windows.Forms.Control child in control.Controls)
 				{
-					while (enumerator.MoveNext())
+					object found = FindFocus(child);
+					if (found != null)
 					{
-						object current = enumerator.Current;
-						// Children of a Forms control are always Forms controls, so the cast
-						// holds.
-						object obj2 = FindFocus((System.Windows.Forms.Control)current);
-						if (obj2 != null)
-						{
-							return obj2;
-						}
-					}
-				}
-				finally
-				{
-					if (enumerator is IDisposable disposable)
-					{
-						disposable.Dispose();
+						return found;
 					}
 				}
 			}
 			// Reached only when no Forms child holds focus.
-			if (control.GetType() == typeof(ElementHost) && ((ElementHost)(object)control).Child != null)
+			if (control.GetType() == typeof(ElementHost) && ((ElementHost)control).Child != null)
 			{
-				object obj3 = FindFocus(((ElementHost)(object)control).Child);
-				if (obj3 != null)
+				object found = FindFocus(((ElementHost)control).Child);
+				if (found != null)
 				{
-					return obj3;
+					return found;
 				}
 			}
 			return null;
 		}
-		Type type2 = obj.GetType();
-		if (type2.IsSubclassOf(typeof(WpfControl)))
+		if (obj.GetType().IsSubclassOf(typeof(WpfControl)))
 		{
 			WpfControl wpfControl = (WpfControl)obj;
 			if (wpfControl.IsFocused)
@@ -275,27 +246,14 @@ internal unsafe partial class JadeWpfModule {
 				return wpfControl;
 			}
 		}
-		Type type3 = obj.GetType();
-		if (type3.IsSubclassOf(typeof(DependencyObject)))
+		if (obj.GetType().IsSubclassOf(typeof(DependencyObject)))
 		{
-			IEnumerator enumerator2 = LogicalTreeHelper.GetChildren((DependencyObject)obj).GetEnumerator();
-			try
+			foreach (object child in LogicalTreeHelper.GetChildren((DependencyObject)obj))
 			{
-				while (enumerator2.MoveNext())
+				object found = FindFocus(child);
+				if (found != null)
 				{
-					object current2 = enumerator2.Current;
-					object obj4 = FindFocus(current2);
-					if (obj4 != null)
-					{
-						return obj4;
-					}
-				}
-			}
-			finally
-			{
-				if (enumerator2 is IDisposable disposable2)
-				{
-					disposable2.Dispose();
+					return found;
 				}
 			}
 		}
@@ -308,8 +266,7 @@ internal unsafe partial class JadeWpfModule {
 		{
 			return null;
 		}
-		Type type = visual.GetType();
-		if (type.IsSubclassOf(typeof(FrameworkElement)))
+		if (visual.GetType().IsSubclassOf(typeof(FrameworkElement)))
 		{
 			FrameworkElement frameworkElement = (FrameworkElement)visual;
 			if (frameworkElement.Name == name)
@@ -321,30 +278,17 @@ internal unsafe partial class JadeWpfModule {
 			object obj = frameworkElement.FindName(name);
 			if (obj != null)
 			{
-				Type type2 = obj.GetType();
-				if (type2.IsSubclassOf(typeof(FrameworkElement)))
+				if (obj.GetType().IsSubclassOf(typeof(FrameworkElement)))
 				{
 					return (FrameworkElement)obj;
 				}
 			}
-			IEnumerator enumerator = LogicalTreeHelper.GetChildren(frameworkElement).GetEnumerator();
-			try
+			foreach (object child in LogicalTreeHelper.GetChildren(frameworkElement))
 			{
-				while (enumerator.MoveNext())
+				FrameworkElement found = FindLogicalName(name, child);
+				if (found != null)
 				{
-					object current = enumerator.Current;
-					FrameworkElement frameworkElement2 = FindLogicalName(name, current);
-					if (frameworkElement2 != null)
-					{
-						return frameworkElement2;
-					}
-				}
-			}
-			finally
-			{
-				if (enumerator is IDisposable disposable)
-				{
-					disposable.Dispose();
+					return found;
 				}
 			}
 		}
@@ -369,14 +313,13 @@ internal unsafe partial class JadeWpfModule {
 				return true;
 			}
 		}
-		int num = 0;
+		int tabIndex = 0;
 		bool canTakeFocus = false;
 		System.Windows.Forms.Control control = null;
-		Type type = obj.GetType();
-		if (type.IsSubclassOf(typeof(WpfControl)))
+		if (obj.GetType().IsSubclassOf(typeof(WpfControl)))
 		{
 			WpfControl wpfControl = (WpfControl)obj;
-			num = wpfControl.TabIndex;
+			tabIndex = wpfControl.TabIndex;
 			// ListBoxItem entries are excluded so tabbing leaves a list instead of stepping
 			// through its items.
 			canTakeFocus = wpfControl.IsTabStop && wpfControl.Focusable && wpfControl.GetType() != typeof(ListBoxItem) && !wpfControl.GetType().IsSubclassOf(typeof(ListBoxItem));
@@ -384,44 +327,44 @@ internal unsafe partial class JadeWpfModule {
 		else if (obj.GetType().IsSubclassOf(typeof(System.Windows.Forms.Control)))
 		{
 			control = (System.Windows.Forms.Control)obj;
-			num = control.TabIndex;
+			tabIndex = control.TabIndex;
 			// An ElementHost never takes focus itself; its hosted WPF child is searched further
 			// down instead.
 			canTakeFocus = control.TabStop && control.CanFocus && control.GetType() != typeof(ElementHost);
 		}
-		if (canTakeFocus && obj != focus && obj != (object)@base)
+		if (canTakeFocus && obj != focus && obj != @base)
 		{
 			// int.MaxValue is ranked as 0, putting such controls at the front of the tab order.
-			num = ((num != int.MaxValue) ? num : 0);
+			tabIndex = ((tabIndex != int.MaxValue) ? tabIndex : 0);
 			if (bForward)
 			{
-				if (num > startIndx && num < endIndx)
+				if (tabIndex > startIndx && tabIndex < endIndx)
 				{
 					nextFocus = obj;
-					endIndx = num;
+					endIndx = tabIndex;
 				}
 				// Same index as the focused control counts only when it comes after it in tree
 				// order, and ends the search at once.
-				if (num == startIndx && bPassedFocus)
+				if (tabIndex == startIndx && bPassedFocus)
 				{
 					nextFocus = obj;
-					endIndx = num;
+					endIndx = tabIndex;
 					return true;
 				}
 			}
 			else
 			{
-				if (num >= startIndx && num < endIndx)
+				if (tabIndex >= startIndx && tabIndex < endIndx)
 				{
 					nextFocus = obj;
-					startIndx = num;
+					startIndx = tabIndex;
 				}
 				// Same index as endIndx before reaching the focused control is the nearest earlier
 				// sibling in tree order; later matches keep overwriting it.
-				if (num == endIndx && !bPassedFocus)
+				if (tabIndex == endIndx && !bPassedFocus)
 				{
 					nextFocus = obj;
-					startIndx = num;
+					startIndx = tabIndex;
 				}
 			}
 		}
@@ -438,13 +381,12 @@ internal unsafe partial class JadeWpfModule {
 				}
 			}
 			// WPF content inside an ElementHost is reached through Child, not through Controls.
-			if (control.GetType() == typeof(ElementHost) && ((ElementHost)(object)control).Child != null && FindNextFocus(@base, focus, ((ElementHost)(object)control).Child, bForward, ref startIndx, ref endIndx, ref nextFocus, ref bPassedFocus))
+			if (control.GetType() == typeof(ElementHost) && ((ElementHost)control).Child != null && FindNextFocus(@base, focus, ((ElementHost)control).Child, bForward, ref startIndx, ref endIndx, ref nextFocus, ref bPassedFocus))
 			{
 				return true;
 			}
 		}
-		Type type4 = obj.GetType();
-		if (type4.IsSubclassOf(typeof(DependencyObject)))
+		if (obj.GetType().IsSubclassOf(typeof(DependencyObject)))
 		{
 			foreach (object child in LogicalTreeHelper.GetChildren((DependencyObject)obj))
 			{
@@ -467,33 +409,31 @@ internal unsafe partial class JadeWpfModule {
 		{
 			return null;
 		}
-		Type type = source.GetType();
-		if (type.IsSubclassOf(typeof(WpfControl)))
+		if (source.GetType().IsSubclassOf(typeof(WpfControl)))
 		{
 			FrameworkElement frameworkElement = (FrameworkElement)source;
 			if (frameworkElement.Name.Length > 0)
 			{
-				string text = "PART_ContentHost";
-				if (frameworkElement.Name != text)
+				if (frameworkElement.Name != "PART_ContentHost")
 				{
 					return frameworkElement;
 				}
 			}
 		}
-		object obj;
+		object parent;
 		if (source.GetType().IsSubclassOf(typeof(DependencyObject)))
 		{
-			obj = LogicalTreeHelper.GetParent((DependencyObject)source);
+			parent = LogicalTreeHelper.GetParent((DependencyObject)source);
 		}
 		else
 		{
-			obj = null;
+			parent = null;
 		}
-		if (obj == null)
+		if (parent == null)
 		{
 			return null;
 		}
-		return FindLogicalWithName(obj);
+		return FindLogicalWithName(parent);
 	}
 
 	/// <summary>
@@ -502,12 +442,10 @@ internal unsafe partial class JadeWpfModule {
 	/// </summary>
 	internal static void ListLogicalTree(object obj, int indent)
 	{
-		Type type = obj.GetType();
-		if (type.IsSubclassOf(typeof(FrameworkElement)))
+		if (obj.GetType().IsSubclassOf(typeof(FrameworkElement)))
 		{
 			FrameworkElement frameworkElement = (FrameworkElement)obj;
-			string name = frameworkElement.Name;
-			ListEntry("Logical Type: " + frameworkElement.GetType() + ", Name: " + name, indent);
+			ListEntry("Logical Type: " + frameworkElement.GetType() + ", Name: " + frameworkElement.Name, indent);
 			foreach (object child in LogicalTreeHelper.GetChildren(frameworkElement))
 			{
 				ListLogicalTree(child, indent + 1);
@@ -515,8 +453,7 @@ internal unsafe partial class JadeWpfModule {
 		}
 		else
 		{
-			Type type2 = obj.GetType();
-			ListEntry("Logical Type: " + type2, indent);
+			ListEntry("Logical Type: " + obj.GetType(), indent);
 		}
 	}
 
@@ -527,39 +464,24 @@ internal unsafe partial class JadeWpfModule {
 
 	internal static void ListVisualTree(Visual v, int indent)
 	{
-		string text = null;
-		Type type = v.GetType();
-		if (type.IsSubclassOf(typeof(FrameworkElement)))
+		string name = null;
+		if (v.GetType().IsSubclassOf(typeof(FrameworkElement)))
 		{
-			text = ((FrameworkElement)(object)v).Name;
+			name = ((FrameworkElement)v).Name;
 		}
-		string text2;
-		if (text != null)
+		string nameText;
+		if (name != null)
 		{
-			text2 = ", Name: " + text;
+			nameText = ", Name: " + name;
 		}
 		else
 		{
-			text2 = "";
+			nameText = "";
 		}
-		string str = v.GetType().ToString();
-		ListEntry("Visual Type: " + str + text2, indent);
-		int num = default(int);
-		num = 0;
-		// The loop body runs before the count test, so this guard keeps childless visuals from
-		// calling GetChild(0).
-		if (0 < VisualTreeHelper.GetChildrenCount((DependencyObject)v))
+		ListEntry("Visual Type: " + v.GetType() + nameText, indent);
+		for (int index = 0; index < VisualTreeHelper.GetChildrenCount(v); index++)
 		{
-			int num2 = indent + 1;
-			while (true)
-			{
-				ListVisualTree((Visual)(object)VisualTreeHelper.GetChild((DependencyObject)v, num), num2);
-				num++;
-				if (num >= VisualTreeHelper.GetChildrenCount((DependencyObject)v))
-				{
-					break;
-				}
-			}
+			ListVisualTree((Visual)VisualTreeHelper.GetChild(v, index), indent + 1);
 		}
 	}
 
