@@ -98,10 +98,7 @@ namespace TorraVo
 			ilg.Emit (OpCodes.Ldarg_0);  // Push 'this'
 			ilg.Emit (OpCodes.Ldstr, m_eventName);
 
-			if (isControl)
-				ilg.Emit (OpCodes.Ldc_I4, m_eventSource.GetDotNetId());
-			else
-				ilg.Emit (OpCodes.Ldc_I4, m_eventSource.GetDotNetId());
+			ilg.Emit (OpCodes.Ldc_I4, m_eventSource.GetDotNetId());
 
 			if (isControl)
 				ilg.Emit (OpCodes.Ldc_I4_1);
@@ -161,43 +158,35 @@ namespace TorraVo
 		{
 			int jadeRet;
 
-			DskParam* jParam = (DskParam*)0;
-			ShortDskParam* jNewParam = (ShortDskParam*)0;
+			DskParam* jParam = null;
+			ShortDskParam* jNewParam = null;
 
 			// Now we need to convert our arguments to a format jade methods can understand.
-			Convert.CreateJomInstance createJom = null;
-			Convert con = null;
-			createJom = eData.obj.CreateJomObject;
-			con = new Convert(createJom);
-
-			jNewParam = null;
-			jParam = null;
+			Convert con = new Convert(eData.obj.CreateJomObject);
 
 			Object[] args = eData.args;
 			int numOfParams = args.Length;
 			if (numOfParams > 0) {
-				unsafe {
-					jNewParam = (ShortDskParam*)GetJomMemory(numOfParams * 32);
-					if (jNewParam == null) {
-						return;
-					}
+				jNewParam = (ShortDskParam*)GetJomMemory(numOfParams * sizeof(ShortDskParam));
+				if (jNewParam == null) {
+					return;
+				}
 
-					jParam = (DskParam*)DaveMem.dnew(528);
-					if (jParam == null) {
-						FreeJomMemory ((void*)jNewParam);
-						return;
-					}
+				jParam = (DskParam*)DaveMem.dnew(sizeof(DskParam));
+				if (jParam == null) {
+					FreeJomMemory (jNewParam);
+					return;
+				}
 
-					// Some compilers like VC generate redundant initialization to 0, so for now I'll initialize them manually.
-					jParam->formatIndicator = VariantFormat.DSK_LIST;
-					jParam->flags = 0;
-					jParam->val.list.cElements = (short)numOfParams;
+				// Some compilers like VC generate redundant initialization to 0, so for now I'll initialize them manually.
+				jParam->formatIndicator = VariantFormat.DSK_LIST;
+				jParam->flags = 0;
+				jParam->val.list.cElements = (short)numOfParams;
 
-					for (int i=0; i<numOfParams; ++i) {
-						paramCreateJadeAny ((DskParam*)&jNewParam [i], 2);
-						jParam->val.list.pElement [i] = (long)&jNewParam [i];
-						con.ToDskParam (args [i], (DskParam*)&jNewParam [i]);
-					}
+				for (int i=0; i<numOfParams; ++i) {
+					paramCreateJadeAny ((DskParam*)&jNewParam [i], 2);
+					jParam->val.list.pElement [i] = (long)&jNewParam [i];
+					con.ToDskParam (args [i], (DskParam*)&jNewParam [i]);
 				}
 			}
 
@@ -208,8 +197,8 @@ namespace TorraVo
 				Global.Log (String.Format ("Jade event method call failed with error {0}", jadeRet));
 			}
 
-			FreeJomMemory ((void*)jNewParam);
-			DaveMem.delete ((void*)jParam);
+			FreeJomMemory (jNewParam);
+			DaveMem.delete (jParam);
 		}
 
 		public void Initialize()
@@ -241,12 +230,7 @@ namespace TorraVo
 			typeOfDelegateParams [0] = typeof(EventHandler);
 
 			for (int i = 0; i < paramInfoArr.Length; ++i) {
-				if (paramInfoArr[i].ParameterType.IsByRef) {
-					typeOfDelegateParams[i + 1] = paramInfoArr[i].ParameterType;
-				}
-				else {
-					typeOfDelegateParams[i + 1] = paramInfoArr[i].ParameterType;
-				}
+				typeOfDelegateParams[i + 1] = paramInfoArr[i].ParameterType;
 			}
 
 			return typeOfDelegateParams;
