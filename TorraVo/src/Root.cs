@@ -55,13 +55,7 @@ namespace TorraVo
 
         public unsafe static void AddMapping(Object obj, ShortDskObjectId* pOid)
         {
-            ManagedShortOid ret;
-            
-            ManagedShortOid jomOid = new ManagedShortOid(pOid);
-
-            ret = jomOid;
-
-            Global.GetGlobals().g_ObjectMapper.Add(obj, ret);
+            Global.GetGlobals().g_ObjectMapper.Add(obj, new ManagedShortOid(pOid));
         }
 
         String JadeTypeString(Int16 format)
@@ -100,7 +94,6 @@ namespace TorraVo
         {
             Object val = null;
 
-            val = null;
             switch (Type.GetTypeCode(enumType))
             {
                 case TypeCode.Byte:
@@ -403,8 +396,6 @@ namespace TorraVo
         {
             EventHandler ret = null;
 
-            ret = null;
-
             m_eventHandlers.TryGetValue(key, out ret);
 
             return ret;
@@ -447,7 +438,6 @@ namespace TorraVo
         {
             EventHandler eventHandler = null;
             Int32 iretn;
-            eventHandler = null;
 
             if (!m_eventHandlers.TryGetValue(eventName,out eventHandler ))
             {
@@ -467,7 +457,7 @@ namespace TorraVo
         public Int32 ReportError(Int32 jadeError, String pItem)
         {
             Int32 iretn;
-            iretn = ReportError((Exception)null, jadeError, pItem, (string)null);
+            iretn = ReportError(null, jadeError, pItem, null);
             return iretn;
         }
 
@@ -493,7 +483,6 @@ namespace TorraVo
             System.SystemException exp = null;
             Object jObj = null;
 
-            exp = null;
             try
             {
                 jObj = m_object;
@@ -519,9 +508,6 @@ namespace TorraVo
             Int32 iretn;
             System.SystemException err = null;
             Object jObj = null;
-
-            font = null;
-            err = null;
 
             try
             {      
@@ -554,7 +540,6 @@ namespace TorraVo
             System.SystemException err = null;
             Convert converter = null;
             Convert byteConverter = null;
-            err = null;
             try
             {
                 val = m_object;
@@ -612,7 +597,6 @@ namespace TorraVo
             Int32 iretn;
 
 
-            eventHandler = null;
             if (m_eventHandlers.TryGetValue(eventName, out eventHandler))
             {
                 eventHandler.enabled = false;
@@ -646,14 +630,8 @@ namespace TorraVo
             MethodInfo[] methods = null;
             MethodInfo aMethod = null;
 
-            typeNames = null;
-            theMethod = null;
-            arguments = null;
-            argTypes = null;
-            typeNames = null;
             invocationType = obj.GetType();
 
-            typeNames = null;
             // Look to see if we have a method of
             // this name and possible argument types
             int index = memberName.IndexOf(' ');
@@ -667,9 +645,6 @@ namespace TorraVo
             BindingFlags bindingFlags = BindingFlags.Instance | BindingFlags.Static |
                                         BindingFlags.Public | BindingFlags.InvokeMethod;
 
-
-
-            theMethod = null;
 
             nTypes = (ushort)(pParams->parameterCount - 3);
 
@@ -689,7 +664,7 @@ namespace TorraVo
                         if (typeNameArray.Length != nTypes)
                         {
 
-                            iretn = ReportError((System.Exception)null, 14576, (string)null, "Parameter type and number mismatch");
+                            iretn = ReportError(null, 14576, null, "Parameter type and number mismatch");
                             return iretn;
                         }
                     }
@@ -745,7 +720,7 @@ namespace TorraVo
                     theParams = theMethod.GetParameters();
                     if (theParams.Length != nTypes)
                     {
-                        iretn = ReportError((System.Exception)null, 14576, (string)null, "Parameter type and number mismatch");
+                        iretn = ReportError(null, 14576, null, "Parameter type and number mismatch");
                         return iretn;
                     }
                     for (i = 0; i < nTypes; i++)
@@ -758,7 +733,7 @@ namespace TorraVo
 
             if (theMethod == null)
             {
-                iretn = ReportError((System.Exception)null, 14574, (string)null, (string)null);
+                iretn = ReportError(null, 14574, null, null);
                 return iretn;
             }
 
