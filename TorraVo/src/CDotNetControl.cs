@@ -20,20 +20,17 @@ namespace TorraVo
 
     unsafe public override int CallBack(int command,DskParam* pParam,DskParam* pRetn,string name,ShortDskObjectId* pOid)
     {
-      int ret = CallBackGui(GetId(), command, pParam, pRetn, name, pOid);
-	  return ret;
+      return CallBackGui(GetId(), command, pParam, pRetn, name, pOid);
     }
 
 		public override int GetId() 
 		{
-			int id = GetDotNetId();
-			return id;
+			return GetDotNetId();
 		}
 
     public override int DotNetType() 
 		{
-			int type = 0;
-			return type;
+			return 0;
 		}
 
 

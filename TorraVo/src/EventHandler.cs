@@ -40,8 +40,7 @@ namespace TorraVo
 
     public override unsafe int CallBack(int command,DskParam* pParam,DskParam* pRetn,string name,ShortDskObjectId* pOid)
     {
-      int retn = m_eventSource.CallBack(command,pParam,pRetn,name,pOid);
-      return retn;
+      return m_eventSource.CallBack(command,pParam,pRetn,name,pOid);
     }
 
 		public void CreateDynamicEventHandler()

@@ -59,7 +59,7 @@ namespace TorraVo
     public ManagedShortOid( Int16 classNo, UInt64 instNo)
     {
       m_class  = (UInt16)classNo;
-      m_inst   = (UInt64)instNo;
+      m_inst   = instNo;
       m_thread = System.Threading.Thread.CurrentThread.ManagedThreadId;
     }
 
@@ -72,6 +72,7 @@ namespace TorraVo
       *((Int64*)((byte*)pOid + 2)) = (Int64)m_inst;
     }
   }
+  #endregion
 
   public class Obj2Jom
   {
@@ -157,8 +158,7 @@ namespace TorraVo
 
       Object retObj = null;
 
-      IntPtr iptr;
-      iptr = IntPtr.Zero;
+      IntPtr iptr = IntPtr.Zero;
       try
       {
         System.Threading.Monitor.Enter(Obj2Jom.syncObject);
@@ -227,4 +227,3 @@ namespace TorraVo
     }
   }
 }
-  #endregion
